@@ -18,7 +18,7 @@ namespace StorePlugin.Stores
         private const int MinecraftGameId = 432;
         private readonly InMemoryCache<string, CurseForgeEntry> EntryCache = new(TimeSpan.FromMinutes(15));
         private readonly InMemoryCache<string, List<string>> OptionsCache = new(TimeSpan.FromMinutes(15));
-        private static readonly string ApiBase = "https://api.curseforge.com/v1";
+        private static readonly string ApiBase = Environment.GetEnvironmentVariable("CURSEFORGE_API_BASE") ?? "https://api.curseforge.com/v1";
         private const string ApiKey = "YOUR_CURSEFORGE_API_KEY";
         private readonly Dictionary<int, List<IStoreCategory>> _cachedCategoriesByGame = [];
         private readonly Dictionary<string, int> _gameNameToId = new(StringComparer.OrdinalIgnoreCase);
