@@ -91,8 +91,8 @@ namespace StorePlugin.Stores
 
         private async Task<IEnumerable<IStoreCategory>> GetCurseForgeCategories(int gameId, CancellationToken cancellationToken)
         {
-            // Categories are cached per game for the lifetime of the store, including the fallback
-            // list produced when the request failed; only ClearCache refetches them.
+            // Categories are cached per game for the lifetime of the store once a request has
+            // succeeded; a failed request gives the fallback list uncached, and ClearCache refetches.
             if (_cachedCategoriesByGame.TryGetValue(gameId, out var cachedCategories))
             {
                 return cachedCategories;
@@ -121,6 +121,7 @@ namespace StorePlugin.Stores
                             .OrderBy(c => c.Name)
                             .ToList();
                         categories.AddRange(topLevelCategories);
+                        _cachedCategoriesByGame[gameId] = categories;
                     }
                 }
             }
@@ -129,7 +130,6 @@ namespace StorePlugin.Stores
 
             }
 
-            _cachedCategoriesByGame[gameId] = categories;
             return categories;
         }
 
@@ -307,12 +307,13 @@ namespace StorePlugin.Stores
         private List<IStoreEntry> ConvertModsToEntries(List<CurseForgeMod> mods, Dictionary<string, string>? filters = null)
         {
             var entries = new List<IStoreEntry>();
+            // Only an unfiltered pick is cached or served from the cache; a pick for a game
+            // version or mod loader is made for those filters each time.
+            var filtered = new[] { "GameVersions", "ModLoaders" }.Any(key => !String.IsNullOrWhiteSpace(filters?.GetValueOrDefault(key)));
             foreach (var mod in mods)
             {
                 var cacheKey = mod.Id.ToString();
-                // A cached entry wins even when filters are given, so within the 15-minute cache
-                // window its file may have been picked under other filters.
-                if (EntryCache.TryGetValue(cacheKey, out CurseForgeEntry? cachedEntry))
+                if (!filtered && EntryCache.TryGetValue(cacheKey, out CurseForgeEntry? cachedEntry))
                 {
                     PopulateInstallInfo(cachedEntry);
                     entries.Add(cachedEntry);
@@ -322,7 +323,10 @@ namespace StorePlugin.Stores
                     var latestFile = SelectBestFile(mod, filters);
                     var mcVersion = new CurseForgeEntry(mod, latestFile);
                     PopulateInstallInfo(mcVersion);
-                    EntryCache.Add(cacheKey, mcVersion);
+                    if (!filtered)
+                    {
+                        EntryCache.Add(cacheKey, mcVersion);
+                    }
                     entries.Add(mcVersion);
                 }
             }
@@ -740,23 +744,23 @@ namespace StorePlugin.Stores
             return ActionResult.Success;
         }
 
-        public override Task SetEntryDisabled(string id, bool disabled, CancellationToken cancellationToken = default)
+        public override async Task<ActionResult> SetEntryDisabled(string id, bool disabled, CancellationToken cancellationToken = default)
         {
             var installed = FindInstalledItem(id);
             if (installed == null)
             {
-                return Task.FromResult(ActionResult.FailureReason($"Entry {id} is not installed."));
+                return ActionResult.FailureReason($"Entry {id} is not installed.");
             }
             if (installed.Disabled == disabled)
             {
-                return Task.FromResult(ActionResult.Success);
+                return ActionResult.Success;
             }
 
-            // Only a cached entry gives the mod class here; without one, the active directory
-            // falls back to "mods" and the disabled directory to "mods.disabled".
-            CurseForgeEntry? cachedEntry = EntryCache.TryGetValue(id, out var cached) ? cached : null;
-            var activeInstallDirName = GetInstallDirName(cachedEntry?.Mod);
-            var disabledInstallDirName = GetDisabledInstallDirName(cachedEntry?.Mod) ?? DisabledPluginsDir;
+            // As in DeleteEntry, when the entry cannot be fetched the active directory falls back
+            // to "mods" and the disabled directory to "mods.disabled".
+            var entry = await GetEntry(id, cancellationToken) as CurseForgeEntry;
+            var activeInstallDirName = GetInstallDirName(entry?.Mod);
+            var disabledInstallDirName = GetDisabledInstallDirName(entry?.Mod) ?? DisabledPluginsDir;
             var activeDir = Path.Combine(App.BaseDirectory, activeInstallDirName);
             var disabledDir = Path.Combine(App.BaseDirectory, disabledInstallDirName);
 
@@ -795,21 +799,23 @@ namespace StorePlugin.Stores
 
                 foreach (var relPath in installed.EntryInstalledFiles ?? [])
                 {
-                    // InstalledFiles should be relative to the base directory (e.g. mods/file.jar or plugins/file.jar)
-                    var srcPath = relPath.IndexOfAny([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar]) >= 0
+                    // InstalledFiles should be relative to the base directory (e.g. mods/file.jar or plugins/file.jar);
+                    // each file goes back from the disabled directory to the path its record gives.
+                    var dstPath = relPath.IndexOfAny([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar]) >= 0
                         ? Path.Combine(App.BaseDirectory, relPath)
-                        : Path.Combine(disabledDir, relPath);
-                    var dstPath = Path.Combine(activeDir, Path.GetFileName(srcPath));
+                        : Path.Combine(activeDir, relPath);
+                    var srcPath = Path.Combine(disabledDir, Path.GetFileName(dstPath));
 
                     if (File.Exists(srcPath))
                     {
+                        Directory.CreateDirectory(Path.GetDirectoryName(dstPath)!);
                         File.Move(srcPath, dstPath, overwrite: true);
                     }
                 }
             }
 
             datastore.Update(installed);
-            return Task.CompletedTask;
+            return ActionResult.Success;
         }
 
         /// <summary>
@@ -900,11 +906,13 @@ namespace StorePlugin.Stores
                     }
                 }
 
-                // A failed or empty fetch caches the single value "Error", and that value is
-                // served until the cache entry expires.
-                versions = versions?.Count > 0 ? versions : ["Error"];
-                OptionsCache.Add(cacheKey, versions);
-                return versions;
+                // A failed or empty fetch answers "Error" below without caching it, so the next
+                // call tries again.
+                if (versions?.Count > 0)
+                {
+                    OptionsCache.Add(cacheKey, versions);
+                    return versions;
+                }
             }
             catch (Exception)
             {
@@ -986,8 +994,8 @@ namespace StorePlugin.Stores
                         var games = new List<string>();
                         foreach (var game in result.Data.OrderBy(g => g.Name))
                         {
-                            // Game names map to ids only after this has run; until then, or after
-                            // ClearCache, GetGameIdFromFilters resolves every game to Minecraft.
+                            // Game names map to ids only after this has run; until then
+                            // GetGameIdFromFilters resolves every game to Minecraft.
                             _gameNameToId[game.Name] = game.Id;
                             games.Add(game.Name);
                         }
@@ -1085,10 +1093,6 @@ namespace StorePlugin.Stores
             EntryCache.Clear();
             OptionsCache.Clear();
             _cachedCategoriesByGame.Clear();
-            _gameNameToId.Clear();
-            // This empties the loader data, which disables the loader-specific version filtering
-            // until GetModLoaderOptions runs again.
-            _modLoaderData.Clear();
         }
 
         /// <summary>
