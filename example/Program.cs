@@ -77,7 +77,7 @@ switch (command)
         await change;
         return Result(change is Task<ActionResult> result ? result.Result : ActionResult.Success);
     case "filters" when argument != null:
-        foreach (var value in await ((store as IStoreFilterProvider)?.GetAvailableFilterValues(argument, filters) ?? Task.FromResult(Enumerable.Empty<string>())))
+        foreach (var value in await store.GetAvailableFilterValues(argument, filters))
         {
             Console.WriteLine(value);
         }
