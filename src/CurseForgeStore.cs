@@ -496,7 +496,8 @@ namespace StorePlugin.Stores
                 return ActionResult.Success; // Already being installed
             }
 
-            if (FindInstalledItem(entry.Id) != null)
+            // An entry installed at another version goes on, so that it is updated.
+            if (FindInstalledItem(entry.Id)?.InstalledVersion == entry.Version)
             {
                 return ActionResult.Success; // Already installed
             }
@@ -594,8 +595,6 @@ namespace StorePlugin.Stores
                 return ActionResult.FailureReason($"Failed to download {entry.Name}");
             }
 
-            BeforeInstallEntry?.Invoke(entry, new(entry));
-
             if (OperatingSystem.IsWindows())
             {
                 File.SetAttributes(tempPath, FileAttributes.Temporary);
@@ -616,6 +615,7 @@ namespace StorePlugin.Stores
                 }
                 catch (Exception ex)
                 {
+                    File.Delete(tempPath);
                     task?.End(TaskState.Failed, $"Failed to extract {entry.Name}: {ex.Message}");
                     return ActionResult.FailureReason($"Failed to extract {entry.Name}: {ex.Message}");
                 }
@@ -634,6 +634,7 @@ namespace StorePlugin.Stores
                 var targetCompare = OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
                 if (!targetPath.StartsWith(pluginDirPrefix, targetCompare))
                 {
+                    File.Delete(tempPath);
                     task?.End(TaskState.Failed, $"Failed to install {entry.Name}: file name {fname} is not within the install directory.");
                     return ActionResult.FailureReason($"Failed to install {entry.Name}: file name {fname} is not within the install directory.");
                 }
@@ -654,14 +655,30 @@ namespace StorePlugin.Stores
                 }
                 catch (Exception ex)
                 {
+                    File.Delete(tempPath);
                     task?.End(TaskState.Failed, $"Failed to install {entry.Name}: {ex.Message}");
                     return ActionResult.FailureReason($"Failed to install {entry.Name}: {ex.Message}");
                 }
             }
             else
             {
+                File.Delete(tempPath);
                 task?.End(TaskState.Failed, $"Failed to install entry {entry.Name} - file extension ({ext}) is not a supported type.");
                 return ActionResult.FailureReason($"Unsupported file type for {entry.Name}: {ext}");
+            }
+
+            // An update drops the previous version's record, and its files that the new version does
+            // not reuse.
+            if (FindInstalledItem(entry.Id) is InstalledItem previous)
+            {
+                previous.EntryInstalledFiles = previous.EntryInstalledFiles.Except(InstalledFiles).ToList();
+                datastore.Update(previous);
+                var removed = await DeleteEntry(entry.Id, cancellationToken);
+                if (!removed.Status)
+                {
+                    File.Delete(tempPath);
+                    return removed;
+                }
             }
 
             // Save installed item record
@@ -682,7 +699,6 @@ namespace StorePlugin.Stores
                 System.IO.File.Delete(tempPath);
             }
 
-            AfterInstallEntry?.Invoke(entry, new(entry));
             return ActionResult.Success;
         }
 
@@ -699,6 +715,7 @@ namespace StorePlugin.Stores
             // "mods", which only matters for stored bare file names.
             var installDirName = GetInstallDirName(entry?.Mod);
             var pluginDirBase = System.IO.Path.GetFullPath(System.IO.Path.Combine(App.BaseDirectory, installDirName));
+            var disabledDirBase = System.IO.Path.GetFullPath(System.IO.Path.Combine(App.BaseDirectory, GetDisabledInstallDirName(entry?.Mod) ?? DisabledPluginsDir));
             var baseDirSafe = System.IO.Path.GetFullPath(App.BaseDirectory);
             var pathCompare = OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
             var sharedInstalledFiles = GetSharedInstalledFiles(id);
@@ -717,6 +734,11 @@ namespace StorePlugin.Stores
                     relativePart.IndexOfAny([System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar]) >= 0
                         ? System.IO.Path.Combine(App.BaseDirectory, relativePart)
                         : System.IO.Path.Combine(pluginDirBase, relativePart));
+                // A disabled entry's files sit by name in the disabled directory.
+                if (installEntry.Disabled)
+                {
+                    targetPath = System.IO.Path.Combine(disabledDirBase, System.IO.Path.GetFileName(targetPath));
+                }
 
                 // Every resolved path must stay under the base directory; the first path that does
                 // not aborts the deletion before the record is removed, so the record is only

@@ -130,6 +130,16 @@ namespace StorePlugin.Tests
         }
 
         [Fact]
+        public async Task Install_UpdatesAModInstalledAtAnOlderVersion()
+        {
+            await (await _filters.InstallEntryWithFilters("1001", new() { ["GameVersions"] = "1.19.2" })).Completion;
+            Assert.Equal(TaskState.Completed, (await Install("1001")).State);
+            Assert.False(Exists("mods/examplemod-forge-1.5.0.jar"));
+            Assert.True(Exists("mods/examplemod-forge-2.0.0.jar"));
+            Assert.Equal(["1001", "1002"], RecordedIds());
+        }
+
+        [Fact]
         public async Task Install_Zip_ExtractsAndRecordsItsFiles()
         {
             Assert.Equal(TaskState.Completed, (await Install("1004")).State);
