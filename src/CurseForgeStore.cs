@@ -321,13 +321,13 @@ namespace StorePlugin.Stores
                 else
                 {
                     var latestFile = SelectBestFile(mod, filters);
-                    var mcVersion = new CurseForgeEntry(mod, latestFile);
-                    PopulateInstallInfo(mcVersion);
+                    var entry = new CurseForgeEntry(mod, latestFile);
+                    PopulateInstallInfo(entry);
                     if (!filtered)
                     {
-                        EntryCache.Add(cacheKey, mcVersion);
+                        EntryCache.Add(cacheKey, entry);
                     }
-                    entries.Add(mcVersion);
+                    entries.Add(entry);
                 }
             }
             return entries;
@@ -572,7 +572,7 @@ namespace StorePlugin.Stores
                 return ActionResult.FailureReason($"{entry.Name} does not permit direct distribution and must be installed manually.");
             }
 
-            var downloadId = entry.FileInfo.DownloadUrl;
+            var downloadUrl = entry.FileInfo.DownloadUrl;
             var fname = entry.FileInfo.FileName;
             var ext = System.IO.Path.GetExtension(fname);
             // A file name without an extension gets a name built from the sanitized mod name plus
@@ -590,7 +590,7 @@ namespace StorePlugin.Stores
             var tempPath = Path.Combine(Path.GetTempPath(), $"{entry.Id}-{Guid.NewGuid()}{ext}");
 
             // We don't send the auth header to download links, it seems to cause issues.
-            if (!await Utilities.DownloadFileWithProgressAsync(downloadId, tempPath, task, false, UserAgent))
+            if (!await Utilities.DownloadFileWithProgressAsync(downloadUrl, tempPath, task, false, UserAgent))
             {
                 return ActionResult.FailureReason($"Failed to download {entry.Name}");
             }
@@ -602,16 +602,16 @@ namespace StorePlugin.Stores
 
             var installDirName = GetInstallDirName(entry.Mod, filters);
             var installDirFullName = Path.Combine(App.BaseDirectory, installDirName);
-            var InstalledFiles = new List<string>();
+            var installedFiles = new List<string>();
             if (ext.Equals(".zip", StringComparison.OrdinalIgnoreCase))
             {
                 Directory.CreateDirectory(installDirFullName);
                 try
                 {
-                    var noExtraDataModFolder = new List<string>();
-                    await Utilities.ExtractZipArchiveAsync(tempPath, installDirFullName, overwrite: true, createdFiles: noExtraDataModFolder);
-                    // InstalledFiles should be relative to the base directory (e.g. mods/file.zip), not just the filename.
-                    InstalledFiles.AddRange(noExtraDataModFolder.Select(path => Path.Combine(installDirName, path)));
+                    var extractedFiles = new List<string>();
+                    await Utilities.ExtractZipArchiveAsync(tempPath, installDirFullName, overwrite: true, createdFiles: extractedFiles);
+                    // installedFiles should be relative to the base directory (e.g. mods/file.zip), not just the filename.
+                    installedFiles.AddRange(extractedFiles.Select(path => Path.Combine(installDirName, path)));
                 }
                 catch (Exception ex)
                 {
@@ -623,16 +623,16 @@ namespace StorePlugin.Stores
             else if (ext.Equals(".jar", StringComparison.OrdinalIgnoreCase))
             {
                 // Jar files sometimes need an exact name in order to load.
-                var pluginDir = Path.GetFullPath(installDirFullName);
-                var targetPath = Path.GetFullPath(Path.Combine(pluginDir, fname));
+                var installDir = Path.GetFullPath(installDirFullName);
+                var targetPath = Path.GetFullPath(Path.Combine(installDir, fname));
                 // The trailing separator keeps a sibling such as "mods2/x.jar" from passing a
                 // prefix test against "mods"; together with GetFullPath it rejects file names
                 // containing ".." or rooted paths.
-                var pluginDirPrefix = Path.TrimEndingDirectorySeparator(pluginDir) + Path.DirectorySeparatorChar;
+                var installDirPrefix = Path.TrimEndingDirectorySeparator(installDir) + Path.DirectorySeparatorChar;
                 // Windows paths compare case-insensitively, and other systems compare them
                 // exactly.
                 var targetCompare = OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
-                if (!targetPath.StartsWith(pluginDirPrefix, targetCompare))
+                if (!targetPath.StartsWith(installDirPrefix, targetCompare))
                 {
                     File.Delete(tempPath);
                     task?.End(TaskState.Failed, $"Failed to install {entry.Name}: file name {fname} is not within the install directory.");
@@ -640,11 +640,11 @@ namespace StorePlugin.Stores
                 }
                 try
                 {
-                    Directory.CreateDirectory(pluginDir);
+                    Directory.CreateDirectory(installDir);
                     // Overwrite lets an update replace the previous jar that has the same file
                     // name.
                     File.Move(tempPath, targetPath, overwrite: true);
-                    InstalledFiles.Add(Path.Combine(installDirName, fname));
+                    installedFiles.Add(Path.Combine(installDirName, fname));
 
                     if (OperatingSystem.IsWindows())
                     {
@@ -671,7 +671,7 @@ namespace StorePlugin.Stores
             // not reuse.
             if (FindInstalledItem(entry.Id) is InstalledItem previous)
             {
-                previous.EntryInstalledFiles = previous.EntryInstalledFiles.Except(InstalledFiles).ToList();
+                previous.EntryInstalledFiles = previous.EntryInstalledFiles.Except(installedFiles).ToList();
                 datastore.Update(previous);
                 var removed = await DeleteEntry(entry.Id, cancellationToken);
                 if (!removed.Status)
@@ -688,7 +688,7 @@ namespace StorePlugin.Stores
                 StoreName = "CurseForgeStore",
                 InstalledOn = DateTime.UtcNow,
                 InstalledVersion = entry.Version,
-                EntryInstalledFiles = InstalledFiles
+                EntryInstalledFiles = installedFiles
             };
 
             datastore.Add(installedItem);
@@ -714,7 +714,7 @@ namespace StorePlugin.Stores
             // When the entry cannot be fetched, a null mod resolves the install directory to
             // "mods", which only matters for stored bare file names.
             var installDirName = GetInstallDirName(entry?.Mod);
-            var pluginDirBase = System.IO.Path.GetFullPath(System.IO.Path.Combine(App.BaseDirectory, installDirName));
+            var installDirBase = System.IO.Path.GetFullPath(System.IO.Path.Combine(App.BaseDirectory, installDirName));
             var disabledDirBase = System.IO.Path.GetFullPath(System.IO.Path.Combine(App.BaseDirectory, GetDisabledInstallDirName(entry?.Mod) ?? DisabledPluginsDir));
             var baseDirSafe = System.IO.Path.GetFullPath(App.BaseDirectory);
             var pathCompare = OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
@@ -733,7 +733,7 @@ namespace StorePlugin.Stores
                 var targetPath = System.IO.Path.GetFullPath(
                     relativePart.IndexOfAny([System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar]) >= 0
                         ? System.IO.Path.Combine(App.BaseDirectory, relativePart)
-                        : System.IO.Path.Combine(pluginDirBase, relativePart));
+                        : System.IO.Path.Combine(installDirBase, relativePart));
                 // A disabled entry's files sit by name in the disabled directory.
                 if (installEntry.Disabled)
                 {
