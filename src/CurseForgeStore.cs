@@ -559,8 +559,6 @@ namespace StorePlugin.Stores
         /// </summary>
         private async Task<ActionResult> InstallMod(CurseForgeEntry entry, RunningTask task, Dictionary<string, string>? filters = null, CancellationToken cancellationToken = default)
         {
-            var allowMediaTypes = new string[] { "application/zip", "application/x-zip-compressed", "application/octet-stream", "application/x-java-archive", "application/java-archive" };
-
             if (entry.FileInfo == null)
             {
                 return ActionResult.FailureReason($"No file information found for {entry.Name}.");
@@ -845,7 +843,7 @@ namespace StorePlugin.Stores
         /// versions supported by the given mod loader (e.g. "Fabric"); for non-Minecraft games pass
         /// the game ID and leave <paramref name="loaderName"/> null.
         /// </summary>
-        public async Task<IEnumerable<string>> GetGameVersionOptions(int gameId = 432, string? loaderName = null)
+        public async Task<IEnumerable<string>> GetGameVersionOptions(int gameId = MinecraftGameId, string? loaderName = null)
         {
             // If a specific loader is requested and we have loader data, filter by it
             if (gameId == MinecraftGameId &&
