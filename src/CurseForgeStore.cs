@@ -713,7 +713,7 @@ namespace StorePlugin.Stores
             // "mods", which only matters for stored bare file names.
             var installDirName = GetInstallDirName(entry?.Mod);
             var installDirBase = System.IO.Path.GetFullPath(System.IO.Path.Combine(App.BaseDirectory, installDirName));
-            var disabledDirBase = System.IO.Path.GetFullPath(System.IO.Path.Combine(App.BaseDirectory, GetDisabledInstallDirName(entry?.Mod) ?? DisabledPluginsDir));
+            var disabledDirBase = System.IO.Path.GetFullPath(System.IO.Path.Combine(App.BaseDirectory, GetDisabledInstallDirName(entry?.Mod)));
             var baseDirSafe = System.IO.Path.GetFullPath(App.BaseDirectory);
             var pathCompare = OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
             var sharedInstalledFiles = GetSharedInstalledFiles(id);
@@ -780,7 +780,7 @@ namespace StorePlugin.Stores
             // to "mods" and the disabled directory to "mods.disabled".
             var entry = await GetEntry(id, cancellationToken) as CurseForgeEntry;
             var activeInstallDirName = GetInstallDirName(entry?.Mod);
-            var disabledInstallDirName = GetDisabledInstallDirName(entry?.Mod) ?? DisabledPluginsDir;
+            var disabledInstallDirName = GetDisabledInstallDirName(entry?.Mod);
             var activeDir = Path.Combine(App.BaseDirectory, activeInstallDirName);
             var disabledDir = Path.Combine(App.BaseDirectory, disabledInstallDirName);
 
@@ -1069,7 +1069,7 @@ namespace StorePlugin.Stores
             return MinecraftGameId;
         }
 
-        private static string? GetInstallDirName(CurseForgeMod? mod, Dictionary<string, string>? filters = null)
+        private static string GetInstallDirName(CurseForgeMod? mod, Dictionary<string, string>? filters = null)
         {
             // Check if the current filter specifies a plugin-based mod loader
             if (filters?.TryGetValue("ModLoaders", out var loader) == true &&
@@ -1100,7 +1100,7 @@ namespace StorePlugin.Stores
                 .Any(pl => loader.Contains(pl, StringComparison.OrdinalIgnoreCase));
         }
 
-        private static string? GetDisabledInstallDirName(CurseForgeMod? mod)
+        private static string GetDisabledInstallDirName(CurseForgeMod? mod)
         {
             // ClassId 5 = Minecraft Plugins; anything else uses mods.disabled
             if (mod?.ClassId != 5)
